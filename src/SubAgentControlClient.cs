@@ -124,6 +124,7 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Client
             // _pluginStopped is still false.
             this.PluginCondition = new PluginStoppedCondition();
             _pluginStopped = true;
+            ((IPluginManagerExposer)this._Agent).PluginManager.PluginsStarted -= this.PluginManagerOnPluginsStarted;
         }
 
         private void PluginManagerOnPluginsStarted( object sender, PluginsStartedEventArgs e )
@@ -160,6 +161,8 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Client
                             if (this._subAgentClientManagement != null && this._subAgentControlManagement != null)
                             {
                                 this._Logger.Debug("SubAgentControlClient was already initialized! Skipping...");
+                                // A start after a stop takes the controller's condition again.
+                                this.GetCurrentSacmCondition();
                                 return;
                             }
 
@@ -333,8 +336,9 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Client
                 async () =>
                 {
                     // Only error and running conditions are copied from the controller. Any other
-                    // condition it reports leaves this plugin's condition as it was.
-                    var currCond = await (this._subAgentControlManagement as IFrameworkPluginConditionNotification)?.CurrentConditionAsync();
+                    // condition it reports leaves this plugin's condition as it was. A controller
+                    // that reports no condition counts as running.
+                    var currCond = await ((this._subAgentControlManagement as IFrameworkPluginConditionNotification)?.CurrentConditionAsync() ?? Task.FromResult<PluginCondition>(new PluginRunningCondition()));
                     // The PluginCondition setter takes this same lock again. Monitor locks are
                     // re-entrant, so nesting on one thread does not block.
                     lock (_PluginConditionLock)
@@ -366,6 +370,10 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Client
                     // Cancelling first abandons condition notices still pending from the setter
                     // before the handlers are removed.
                     this._pluginConditionCancellation.Cancel();
+                    if (!this._pluginStopped)
+                    {
+                        ((IPluginManagerExposer)this._Agent).PluginManager.PluginsStarted -= this.PluginManagerOnPluginsStarted;
+                    }
                     if (this._subAgentClientManagement != null)
                     {
                         this._subAgentClientManagement.SacmStopEvent -= this.OnSubAgentManagerSacmStopEvent;

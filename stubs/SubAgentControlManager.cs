@@ -12,13 +12,22 @@ namespace SubAgentControl.Stubs
     using Torritix.UnifiedAgent.SubAgentControl.Common;
     using Torritix.UnifiedAgent.SubAgentControl.Interfaces;
 
-    public class SubAgentControlManager : IAgentPlugin, ISubAgentControlManagement, ISubAgentClientManagement, IFrameworkPluginConditionNotification
+    public class SubAgentControlManager : PlainSubAgentControlManager, IFrameworkPluginConditionNotification
+    {
+        public SubAgentControlManager(IAgent agent)
+            : base(agent)
+        {
+        }
+    }
+
+    // The same SaCM without IFrameworkPluginConditionNotification, so it reports no condition.
+    public class PlainSubAgentControlManager : IAgentPlugin, ISubAgentControlManagement, ISubAgentClientManagement
     {
         private readonly HashSet<Guid> _running = new HashSet<Guid>();
         private readonly ILog _log;
         private PluginCondition _condition = new CreatedPluginCondition();
 
-        public SubAgentControlManager(IAgent agent)
+        public PlainSubAgentControlManager(IAgent agent)
         {
             this._log = agent.CreateLog("SaCM");
         }

@@ -41,7 +41,7 @@ namespace SubAgentControl.Tests
         }
 
         [Fact]
-        public async Task StartedBeforeTheSacmErrsUntilItArrivesThenStops()
+        public async Task StartedBeforeTheSacmErrsUntilItArrivesThenStopsAndStartsAgain()
         {
             this._pluginManager.StartPlugin(this._client);
             this.WaitFor<PluginErrorCondition>();
@@ -52,6 +52,8 @@ namespace SubAgentControl.Tests
 
             this._client.OnStopPlugin();
             Assert.IsType<PluginStoppedCondition>(await this._client.CurrentConditionAsync());
+            this._client.OnStartPlugin();
+            this.WaitFor<PluginRunningCondition>();
         }
 
         [Fact]
@@ -64,6 +66,15 @@ namespace SubAgentControl.Tests
 
             this._sacm.SetError();
             this.WaitFor<PluginErrorCondition>();
+        }
+
+        [Fact]
+        public async Task RunsBesideASacmThatReportsNoCondition()
+        {
+            this._pluginManager.StartPlugin(this._client);
+            this._pluginManager.StartPlugin(new PlainSubAgentControlManager(this._agent));
+            this.WaitFor<PluginRunningCondition>();
+            Assert.False(await this._client.IsSubAgentRunningAsync(Guid.NewGuid()));
         }
 
         [Fact]
