@@ -13,14 +13,14 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Client
     using Torritix.UnifiedAgent.SubAgentControl.Common;
     using Torritix.UnifiedAgent.SubAgentControl.Interfaces;
 
-    [ Plugin( "{D2CA9267-AFA8-45AA-82F4-9BC36031E4A3}", "SubAgentControlClientPlugin", default( PluginOrderGroupType ), Version = "1.0.0" ), Descriptor( Description = "This plugin implements SubAgent Control Client." ),
-      Publisher( Name = "Torritix Inc.", Website = "https://www.torritix.com", Support = "This plugin implements SubAgent Control Client." ),
+    [ Plugin( pluginId, pluginName, default( PluginOrderGroupType ), Version = pluginVersion ), Descriptor( Description = pluginDescription ),
+      Publisher( Name = publisherCompany, Website = publisherWebsite, Support = publisherSupport ),
       PluginRequires( Id = "81A4954E-309F-469C-8999-F8204F503245", Version = "1.0.0", AllowDynamicResolving = true ) ]
     public class SubAgentControlClient : IAgentPlugin, ISubAgentControl
     {
         /// <summary>
-        /// These values repeat the Plugin, Descriptor and Publisher attribute arguments, and
-        /// GetAgentPluginInfo reports them. Keep both in step.
+        /// The Plugin, Descriptor and Publisher attributes take these values, and
+        /// GetAgentPluginInfo reports them.
         /// </summary>
         private const string pluginId = "{D2CA9267-AFA8-45AA-82F4-9BC36031E4A3}";
         private const string pluginName = "SubAgentControlClientPlugin";
